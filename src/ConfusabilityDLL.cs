@@ -21,6 +21,9 @@ namespace ConfusabilityBridge
 
             internal void addConfusor(string a, string b, UInt64 confusability)
             {
+                // The separator is stripped as contains, lookup and getConfusedWith strip it.
+                a = a.Replace(DELIMETER_STR, "");
+                b = b.Replace(DELIMETER_STR, "");
                 // A pair already present in either order keeps its first score; Dictionary.Add
                 // would throw on an exact duplicate key.
                 if (contains(a, b))
