@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using ConfusabilityBridge;
 using Xunit;
 
 namespace ConfusabilityBridge.Tests
