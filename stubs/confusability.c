@@ -5,11 +5,6 @@
 #include <stdlib.h>
 #include <string.h>
 
-typedef struct
-{
-    char language[4];
-} component;
-
 /* Letters in one group sound alike and are written as the group's first letter. */
 static const char *soundAlike[] = { "bp", "dt", "cgkq", "fv", "sz", "mn" };
 
@@ -35,19 +30,14 @@ static char symbolOf(char c)
     return c;
 }
 
+/* A component holds no state: "enu" is the one language, so it only marks a set-up engine. */
 void *setup(const char *languageCode)
 {
-    component *comp;
     if (languageCode == NULL || strcmp(languageCode, "enu") != 0)
     {
         return NULL;
     }
-    comp = calloc(1, sizeof(component));
-    if (comp != NULL)
-    {
-        strcpy(comp->language, languageCode);
-    }
-    return comp;
+    return malloc(1);
 }
 
 int getTranscription(void *comp, const char *phrase, char **transcription, size_t *count)
