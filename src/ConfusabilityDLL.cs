@@ -137,7 +137,13 @@ namespace ConfusabilityBridge
             UInt64 confusability;
             var aTranscription = transcribeString(aClean);
             var bTranscription = transcribeString(bClean);
-            ConfusabilityFunctions.getConfusability(mConfPtr, aTranscription.transcription, aTranscription.count, bTranscription.transcription, bTranscription.count, out confusability);
+            // A failed transcription or score is not cached: the pair scores 0 and is tried again
+            // on the next call.
+            if (!mTranscriptions.ContainsKey(aClean) || !mTranscriptions.ContainsKey(bClean)
+                || ConfusabilityFunctions.getConfusability(mConfPtr, aTranscription.transcription, aTranscription.count, bTranscription.transcription, bTranscription.count, out confusability) != 0)
+            {
+                return 0;
+            }
             mInternalCache.addConfusor(aClean, bClean, confusability);
             return confusability;
         }
@@ -250,14 +256,22 @@ namespace ConfusabilityBridge
         {
             if (IntPtr.Size == 8)
             {
-                return getTranscription64(comp, new Utf8String(transcribe).IntPtr, out transcriptions, out transCount);
+                // The phrase's UTF-8 buffer is freed once the engine has transcribed it.
+                using (var utf8 = new Utf8String(transcribe))
+                {
+                    return getTranscription64(comp, utf8.IntPtr, out transcriptions, out transCount);
+                }
             }
             else
             {
                 // The 32-bit library reports the count as 32 bits, so it is widened to fit the
                 // common signature.
                 UInt32 count32;
-                int res = getTranscription32(comp, new Utf8String(transcribe).IntPtr, out transcriptions, out count32);
+                int res;
+                using (var utf8 = new Utf8String(transcribe))
+                {
+                    res = getTranscription32(comp, utf8.IntPtr, out transcriptions, out count32);
+                }
                 transCount = count32;
                 return res;
             }

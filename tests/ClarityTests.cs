@@ -68,6 +68,8 @@ namespace ConfusabilityBridge.Tests
                 Assert.Equal(score, unknown.compare("wind the clock", "find the lock"));
                 Clarity.clearInternalCache();
                 Assert.Equal(0UL, unknown.compare("wind the clock", "find the lock"));
+                // The failed score is not cached, so the English instance still scores the pair.
+                Assert.Equal(score, english.compare("wind the clock", "find the lock"));
             }
         }
 
