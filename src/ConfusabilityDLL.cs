@@ -69,13 +69,13 @@ namespace ConfusabilityBridge
             {
                 top = top.Replace(DELIMETER_STR, "");
                 var confusedWithList = new List<string>();
-                foreach (string strings in mResultMap.Keys)
+                foreach (string key in mResultMap.Keys)
                 {
                     // Only scores strictly above the threshold count; phrase matching below is
                     // exact and case-sensitive.
-                    if (mResultMap[strings] > confusionThreshold)
+                    if (mResultMap[key] > confusionThreshold)
                     {
-                        var splitComps = strings.Split(new string[] { DELIMETER_STR }, StringSplitOptions.None);
+                        var splitComps = key.Split(new string[] { DELIMETER_STR }, StringSplitOptions.None);
                         if (splitComps[0] == top)
                         {
                             confusedWithList.Add(splitComps[1]);
