@@ -207,7 +207,7 @@ namespace ConfusabilityBridge
         }
     }
 
-   public class ConfusabilityFunctions
+    public class ConfusabilityFunctions
     {
         [DllImport("confusability\\x86\\Confusability.dll", EntryPoint = "setup", CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr setup32(string languageCode);
@@ -332,9 +332,6 @@ namespace ConfusabilityBridge
                 return cleanup32(component);
             }
         }
-
-
-
 
         internal class Utf8String : IDisposable
         {
