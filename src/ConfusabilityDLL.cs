@@ -254,26 +254,22 @@ namespace ConfusabilityBridge
 
         public static int getTranscription(IntPtr comp, string transcribe, out System.IntPtr transcriptions, out UInt64 transCount)
         {
-            if (IntPtr.Size == 8)
+            // The phrase's UTF-8 buffer is freed once the engine has transcribed it.
+            using (var utf8 = new Utf8String(transcribe))
             {
-                // The phrase's UTF-8 buffer is freed once the engine has transcribed it.
-                using (var utf8 = new Utf8String(transcribe))
+                if (IntPtr.Size == 8)
                 {
                     return getTranscription64(comp, utf8.IntPtr, out transcriptions, out transCount);
                 }
-            }
-            else
-            {
-                // The 32-bit library reports the count as 32 bits, so it is widened to fit the
-                // common signature.
-                UInt32 count32;
-                int res;
-                using (var utf8 = new Utf8String(transcribe))
+                else
                 {
-                    res = getTranscription32(comp, utf8.IntPtr, out transcriptions, out count32);
+                    // The 32-bit library reports the count as 32 bits, so it is widened to fit the
+                    // common signature.
+                    UInt32 count32;
+                    int res = getTranscription32(comp, utf8.IntPtr, out transcriptions, out count32);
+                    transCount = count32;
+                    return res;
                 }
-                transCount = count32;
-                return res;
             }
         }
 
